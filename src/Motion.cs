@@ -230,6 +230,7 @@ namespace SmoothRunning
                 if (moved.Count != showing || none)
                 {
                     Keystone.Motion.Set(v, moveD, turn, centre, ahead, Time.frameCount);
+                    carried[v] = new Carry { Move = moveD, Turn = turn, Centre = centre };
                     if (v == FlightGlobals.ActiveVessel) lastAhead = moveD.magnitude;
                     // The rig is moved only when carrying the craft left it where it was, so it is
                     // never moved twice.
@@ -337,6 +338,25 @@ namespace SmoothRunning
             return held.Children;
         }
 
+        /// <summary>One craft's carry this frame, as the kit is told it.</summary>
+        sealed class Carry
+        {
+            public Vector3 Move, Centre;
+            public Quaternion Turn;
+        }
+
+        /// <summary>The craft carried this frame; PutBack forgets them.</summary>
+        static readonly System.Collections.Generic.Dictionary<Vessel, Carry> carried =
+            new System.Collections.Generic.Dictionary<Vessel, Carry>();
+
+        /// <summary>Where this frame draws a point of the craft: carried as the craft is, else as it is.</summary>
+        internal static Vector3 CarryWith(Vessel v, Vector3 point) =>
+            v != null && carried.TryGetValue(v, out Carry c) ? c.Centre + c.Turn * (point - c.Centre) + c.Move : point;
+
+        /// <summary>How this frame draws a turn of the craft: turned as the craft is, else as it is.</summary>
+        internal static Quaternion TurnWith(Vessel v, Quaternion rotation) =>
+            v != null && carried.TryGetValue(v, out Carry c) ? c.Turn * rotation : rotation;
+
         /// <summary>
         /// Set only while the rig is carried; PutBack restores it and clears this.
         /// </summary>
@@ -390,6 +410,7 @@ namespace SmoothRunning
             moved.Clear();
             movedWas.Clear();
             movedTurn.Clear();
+            carried.Clear();
             Keystone.Motion.Clear();
         }
     }
