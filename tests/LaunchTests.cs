@@ -1,6 +1,5 @@
 using System.Linq;
 using SmoothRunning.Example;
-using UnityEngine;
 using Xunit;
 
 namespace SmoothRunning.Tests
@@ -10,13 +9,7 @@ namespace SmoothRunning.Tests
         const string Said = "A launch's terrain: ";
 
         /// <summary>How many updates the home world's terrain and the moon's run in a frame.</summary>
-        static int[] Running()
-        {
-            PQS[] spheres = { Host.Home.pqsController, Host.Moon.pqsController };
-            int[] before = spheres.Select(s => s.Steps).ToArray();
-            Loop.Frame(1f / Host.Rate);
-            return spheres.Select((s, i) => s.Steps - before[i]).ToArray();
-        }
+        static int[] Running() => World.PerFrame(Host.Home.pqsController, Host.Moon.pqsController);
 
         /// <summary>
         /// How many more updates each runs after a launch: with the terrain's own fix off, every

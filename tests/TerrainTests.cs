@@ -1,6 +1,5 @@
 using System.Linq;
 using SmoothRunning.Example;
-using UnityEngine;
 using Xunit;
 
 namespace SmoothRunning.Tests
@@ -8,18 +7,6 @@ namespace SmoothRunning.Tests
     public class TerrainTests
     {
         const string Said = "Terrain updates: ";
-
-        static PQS[] Spheres() =>
-            Host.Home.pqsController.GetComponentsInChildren<PQS>(true).Concat(new[] { Host.Moon.pqsController }).ToArray();
-
-        /// <summary>How many steps each sphere's updates run in one frame.</summary>
-        static int[] PerFrame()
-        {
-            PQS[] spheres = Spheres();
-            int[] before = spheres.Select(s => s.Steps).ToArray();
-            Loop.Frame(1f / Host.Rate);
-            return spheres.Select((s, i) => s.Steps - before[i]).ToArray();
-        }
 
         [Fact]
         public void EachSphereRunsOneUpdateAFrameWhateverTheLoads()
@@ -34,7 +21,7 @@ namespace SmoothRunning.Tests
             Host.ChangeScene(GameScenes.SPACECENTER);
             Host.Frames(0.5f);
 
-            Assert.Equal(new[] { 1, 1, 1 }, PerFrame());
+            Assert.Equal(new[] { 1, 1, 1 }, World.PerFrame(World.Spheres()));
             // The launch's own start of the home world's, then the two loads' of all three.
             Assert.Equal(ended + 1 + 3 + 3, World.Count(Said));
         }
@@ -48,12 +35,12 @@ namespace SmoothRunning.Tests
             World.With("terrain=off", () =>
             {
                 int ended = World.Count(Said);
-                int[] before = PerFrame();
+                int[] before = World.PerFrame(World.Spheres());
 
                 Host.ChangeScene(GameScenes.SPACECENTER);
                 Host.Frames(0.5f);
 
-                Assert.Equal(before.Select(n => n + 1), PerFrame());
+                Assert.Equal(before.Select(n => n + 1), World.PerFrame(World.Spheres()));
                 Assert.Equal(ended, World.Count(Said));
             });
         }

@@ -10,7 +10,7 @@ namespace SmoothRunning.Tests
         const string Said = "The terrain under time warp: ";
 
         static float[] Budgets() =>
-            Host.Home.pqsController.GetComponentsInChildren<PQS>(true).Concat(new[] { Host.Moon.pqsController }).Select(p => p.maxFrameTime).ToArray();
+            World.Spheres().Select(p => p.maxFrameTime).ToArray();
 
         [Fact]
         public void UnderTimeWarpEachSphereTakesItsShareOfAFrameAndTheGamesAfter()

@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Keystone;
+using SmoothRunning.Example;
+using UnityEngine;
 using Xunit;
 
 // The mod's state is static and its patches hold for the process: one test at a time.
@@ -36,12 +38,24 @@ namespace SmoothRunning.Tests
             return m.Success ? int.Parse(m.Value) : 0;
         }
 
+        /// <summary>Every world's terrain: the home world's, its ocean's and the moon's.</summary>
+        public static PQS[] Spheres() =>
+            Host.Home.pqsController.GetComponentsInChildren<PQS>(true).Concat(new[] { Host.Moon.pqsController }).ToArray();
+
+        /// <summary>How many steps each sphere's updates run in one frame.</summary>
+        public static int[] PerFrame(params PQS[] spheres)
+        {
+            int[] before = spheres.Select(s => s.Steps).ToArray();
+            Loop.Frame(1f / Host.Rate);
+            return spheres.Select((s, i) => s.Steps - before[i]).ToArray();
+        }
+
         /// <summary>A setting given as id=value for the length of a test, then as it was.</summary>
         public static void With(string given, Action test)
         {
             Setting setting = Page.Setting(given.Split('=')[0]);
             string was = setting is Toggle t ? (t.Value ? "on" : "off") : ((Slider)setting).Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            Assert.True(Example.Host.Set(given));
+            Assert.True(Host.Set(given));
             try { test(); }
             finally { setting.Enter(was); }
         }
