@@ -34,7 +34,7 @@ namespace SmoothRunning.Example
             Console.WriteLine("host: the clean-up ran " + cleanUps + " times in 4 scene changes");
             int steps = Host.Home.pqsController.Steps;
             Host.Frames(1f / Host.Rate);
-            Console.WriteLine("host: the home world's terrain ran " + (Host.Home.pqsController.Steps - steps) + " updates in the last frame");
+            Console.WriteLine("host: the home world's terrain's update steps in the last frame: " + (Host.Home.pqsController.Steps - steps));
             Host.Page();
         }
 

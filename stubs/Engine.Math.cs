@@ -39,8 +39,6 @@ namespace UnityEngine
         public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
 
-        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-
         /// <summary>The angle between two directions, in degrees.</summary>
         public static float Angle(Vector3 from, Vector3 to)
         {
@@ -156,7 +154,5 @@ namespace UnityEngine
             this.center = center;
             extents = size * 0.5f;
         }
-
-        public Vector3 size => extents * 2f;
     }
 }

@@ -22,7 +22,6 @@ public struct Vector3d
 
     public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
     public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static Vector3d operator *(double d, Vector3d a) => a * d;
     public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);

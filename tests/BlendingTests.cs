@@ -72,6 +72,12 @@ namespace SmoothRunning.Tests
                 Assert.True((Host.Near.depthTextureMode & DepthTextureMode.Depth) == 0);
                 Assert.Equal(Said + "off", World.Line(Said));
             });
+
+            // Leaving the flight takes the pass off too.
+            Loop.Frame(1f / Host.Rate);
+            Assert.Equal(2, Host.Near.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Length);
+            Host.ChangeScene(GameScenes.SPACECENTER);
+            Assert.Equal(new[] { "another mod's pass" }, Host.Near.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Select(p => p.name));
         }
 
         [Fact]
