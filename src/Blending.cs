@@ -474,6 +474,8 @@ namespace SmoothRunning {
 			// The event is static and would keep calling a destroyed object.
 			Camera.onPreCull -= BeforeCamera;
 			Off();
+			// Leaving the flight: the page says so again.
+			Said = "";
 			if (pass != null) { pass.Release(); pass = null; }
 			if (material != null) Destroy(material);
 		}

@@ -72,6 +72,7 @@ namespace SmoothRunning
         public static string Said()
         {
             if (!patched) return "Scene changes: " + why;
+            if (Running.scenes != null && !Running.scenes) return "Scene changes: every clean-up run, as the game has it (off).";
             return "Scene changes: one clean-up fewer each" +
                 (skipped > 0 ? "; " + skipped + " left out so far this game" : "") + ".";
         }

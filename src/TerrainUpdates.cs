@@ -109,6 +109,7 @@ namespace SmoothRunning
         public static string Said()
         {
             if (!patched) return "Terrain updates: " + why;
+            if (Running.terrain != null && !Running.terrain) return "Terrain updates: every one run, as the game has it (off).";
             return "Terrain updates: one per sphere" +
                 (ended > 0 ? "; " + ended + " extra update" + (ended == 1 ? "" : "s") + " ended so far this game" : "") + ".";
         }

@@ -78,6 +78,7 @@ namespace SmoothRunning.Tests
             Assert.Equal(2, Host.Near.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Length);
             Host.ChangeScene(GameScenes.SPACECENTER);
             Assert.Equal(new[] { "another mod's pass" }, Host.Near.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Select(p => p.name));
+            Assert.Equal(Said + "not in flight", World.Line(Said));
         }
 
         [Fact]

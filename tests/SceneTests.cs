@@ -42,16 +42,17 @@ namespace SmoothRunning.Tests
         public void OffTheGameRunsItsCleanUpTooAndNothingIsLeftOut()
         {
             Host.Start();
+            int leftOut = World.Count(Said);
             World.With("scenes=off", () =>
             {
-                int leftOut = World.Count(Said);
                 int cleanUps = Resources.UnloadCount;
 
                 Host.ChangeScene(GameScenes.SPACECENTER);
 
                 Assert.Equal(2, Resources.UnloadCount - cleanUps);
-                Assert.Equal(leftOut, World.Count(Said));
+                Assert.Equal(Said + "every clean-up run, as the game has it (off).", World.Line(Said));
             });
+            Assert.Equal(leftOut, World.Count(Said));
         }
     }
 }

@@ -32,17 +32,18 @@ namespace SmoothRunning.Tests
             Host.Start();
             Host.ChangeScene(GameScenes.SPACECENTER);
             Host.Frames(0.5f);
+            int ended = World.Count(Said);
             World.With("terrain=off", () =>
             {
-                int ended = World.Count(Said);
                 int[] before = World.PerFrame(World.Spheres());
 
                 Host.ChangeScene(GameScenes.SPACECENTER);
                 Host.Frames(0.5f);
 
                 Assert.Equal(before.Select(n => n + 1), World.PerFrame(World.Spheres()));
-                Assert.Equal(ended, World.Count(Said));
+                Assert.Equal(Said + "every one run, as the game has it (off).", World.Line(Said));
             });
+            Assert.Equal(ended, World.Count(Said));
         }
     }
 }
