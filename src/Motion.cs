@@ -230,7 +230,6 @@ namespace SmoothRunning
                 if (moved.Count != showing || none)
                 {
                     Keystone.Motion.Set(v, moveD, turn, centre, ahead, Time.frameCount);
-                    carried[v] = new Carry { Move = moveD, Turn = turn, Centre = centre };
                     if (v == FlightGlobals.ActiveVessel) lastAhead = moveD.magnitude;
                     // The rig is moved only when carrying the craft left it where it was, so it is
                     // never moved twice.
@@ -338,24 +337,19 @@ namespace SmoothRunning
             return held.Children;
         }
 
-        /// <summary>One craft's carry this frame, as the kit is told it.</summary>
-        sealed class Carry
+        /// <summary>Where this frame draws a point of the craft: carried as the kit was told, else as it is.</summary>
+        internal static Vector3 CarryWith(Vessel v, Vector3 point)
         {
-            public Vector3 Move, Centre;
-            public Quaternion Turn;
+            Keystone.Motion.Carry c = v != null ? Keystone.Motion.Of(v) : null;
+            return c != null ? c.Centre + c.Turn * (point - c.Centre) + c.Move : point;
         }
 
-        /// <summary>The craft carried this frame; PutBack forgets them.</summary>
-        static readonly System.Collections.Generic.Dictionary<Vessel, Carry> carried =
-            new System.Collections.Generic.Dictionary<Vessel, Carry>();
-
-        /// <summary>Where this frame draws a point of the craft: carried as the craft is, else as it is.</summary>
-        internal static Vector3 CarryWith(Vessel v, Vector3 point) =>
-            v != null && carried.TryGetValue(v, out Carry c) ? c.Centre + c.Turn * (point - c.Centre) + c.Move : point;
-
-        /// <summary>How this frame draws a turn of the craft: turned as the craft is, else as it is.</summary>
-        internal static Quaternion TurnWith(Vessel v, Quaternion rotation) =>
-            v != null && carried.TryGetValue(v, out Carry c) ? c.Turn * rotation : rotation;
+        /// <summary>How this frame draws a turn of the craft: turned as the kit was told, else as it is.</summary>
+        internal static Quaternion TurnWith(Vessel v, Quaternion rotation)
+        {
+            Keystone.Motion.Carry c = v != null ? Keystone.Motion.Of(v) : null;
+            return c != null ? c.Turn * rotation : rotation;
+        }
 
         /// <summary>
         /// Set only while the rig is carried; PutBack restores it and clears this.
@@ -410,7 +404,6 @@ namespace SmoothRunning
             moved.Clear();
             movedWas.Clear();
             movedTurn.Clear();
-            carried.Clear();
             Keystone.Motion.Clear();
         }
     }
