@@ -8,7 +8,7 @@ using UnityEngine;
 namespace SmoothRunning
 {
     /// <summary>
-    /// #022: a long game leaves small things behind: the events' handlers whose owner is
+    /// A long game leaves small things behind: the events' handlers whose owner is
     /// gone (Infernal Robotics hooks every vessel change, and the vessel's gone - and every
     /// vessel change walks all of them) - and a game that sat overnight came back slow.
     ///
@@ -132,7 +132,7 @@ namespace SmoothRunning
         }
 
         // The events' storing fields, from any of their classes (they are members of
-        // an intermediate base, #004).
+        // an intermediate base).
         static FieldInfo ListOf(Type t)
         {
             if (listOf.TryGetValue(t, out var f)) return f;

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace SmoothRunning
 {
     /// <summary>
-    /// #075: time warp over a body hands over its surface far too fast for the terrain
+    /// Time warp over a body hands over its surface far too fast for the terrain
     /// system's per-frame budget.
     ///
     /// So while warping on rails (and, above 10,000 m, for a few seconds after the warp
@@ -13,8 +13,8 @@ namespace SmoothRunning
     /// flight.
     ///
     /// Settings:
-    ///   warp_budget   - the budget in ms
-    ///   warp_after    - seconds on past the end of a warp it's still held for
+    ///   warpbudget   - the budget in ms
+    ///   warpafter    - seconds on past the end of a warp it's still held for
     /// </summary>
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public sealed class WarpTerrainInFlight : MonoBehaviour
@@ -52,7 +52,7 @@ namespace SmoothRunning
 
             // Held while warping, and for a while after it above ApDown; otherwise put back.
             Vessel vessel = FlightGlobals.ActiveVessel;
-            // Held while warping, or while the last warp ended less than warp_after seconds ago
+            // Held while warping, or while the last warp ended less than warpafter seconds ago
             // with the vessel above 10,000 m. With the defaults, a warp ending at 50 s still holds
             // at 53 s.
             if (!on || !(warping || ((Time.unscaledTime - warpSeen) < Running.Of(Running.warpAfter, After) && vessel != null && vessel.altitude > ApDown)))
@@ -87,7 +87,7 @@ namespace SmoothRunning
             {
                 PQS p = it.Key;
                 if (p == null || p.isBuildingMaps) continue;
-                // #026: PQS has no event on the setting starting/stopping, so compare value of it.
+                // PQS has no event on the setting starting/stopping, so compare value of it.
                 if (Mathf.Approximately(p.maxFrameTime, given))
                 {
                     if (!Mathf.Approximately(now, given))
