@@ -204,9 +204,9 @@ namespace SmoothRunning {
 						new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1));
 					// The world-aligned corners are turned into the root's axes, so the result can
 					// be larger than the colliders.
-					Vector3 in_root = unturn * (corner - rootAt);
-					least = Vector3.Min(least, in_root);
-					most = Vector3.Max(most, in_root);
+					Vector3 inRoot = unturn * (corner - rootAt);
+					least = Vector3.Min(least, inRoot);
+					most = Vector3.Max(most, inRoot);
 				}
 			}
 

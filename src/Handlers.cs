@@ -58,7 +58,7 @@ namespace SmoothRunning
         public static string Sweep()
         {
             // These count this sweep only. They reach the totals only if the whole sweep finishes.
-            int then = 0, thenSets = 0;
+            int taken = 0, takenSets = 0;
 
             try
             {
@@ -113,15 +113,15 @@ namespace SmoothRunning
                         if (gone)
                         {
                             list.RemoveAt(i);
-                            then++;
+                            taken++;
                             // The part-set count is part of the total, not added to it.
-                            if (set) thenSets++;
+                            if (set) takenSets++;
                         }
                     }
                 }
 
-                cleared += then; sets += thenSets; sweeps++; lastSweep = then;
-                return then + " handlers of things that are gone taken off (" + thenSets + " of them part sets' own)";
+                cleared += taken; sets += takenSets; sweeps++; lastSweep = taken;
+                return taken + " handlers of things that are gone taken off (" + takenSets + " of them part sets' own)";
             }
             catch (Exception e)
             {

@@ -116,12 +116,12 @@ namespace SmoothRunning
                 TimingManager.UpdateAdd(TimingManager.TimingStage.ObscenelyEarly, OnUpdate);
                 TimingManager.LateUpdateAdd(TimingManager.TimingStage.BetterLateThanNever, OnLateLast);
             }
-            catch (System.Exception ghost)
+            catch (System.Exception e)
             {
                 // A failure while taking the handlers off is not reported; only failing to add
                 // them turns the carry off.
                 if (!on) return;
-                Keystone.Kit.Log("Smooth Running", "could not hook the game's stages (" + ghost.Message +
+                Keystone.Kit.Log("Smooth Running", "could not hook the game's stages (" + e.Message +
                     "): frames are drawn as the game has them");
                 Running.motionBroken = true;
             }
@@ -188,7 +188,7 @@ namespace SmoothRunning
 
                 // What the frame's steps did not: the move over the time since the last step,
                 // and the turn of the craft's spin over the same time about its centre of mass.
-                Vector3 moveD = ((Vector3)v.velocityD - targetV) * ahead;
+                Vector3 move = ((Vector3)v.velocityD - targetV) * ahead;
                 Quaternion turn = Quaternion.identity;
                 if (v.ReferenceTransform != null)
                 {
@@ -203,13 +203,13 @@ namespace SmoothRunning
 
                 // Under 1 mm of move and no turn: no transform of the craft is touched, but the
                 // kit is still told below.
-                bool none = moveD.sqrMagnitude < 1e-6f && turn == Quaternion.identity;
+                bool none = move.sqrMagnitude < 1e-6f && turn == Quaternion.identity;
                 // The mass-weighted centre is worked out only when something is to be turned about
                 // it.
                 Vector3 centre = none ? (Vector3)v.CoMD : CentreOfMass(v);
                 // The count before this craft, so the check below can tell whether any of its
                 // transforms were moved.
-                int showing = moved.Count;
+                int movedBefore = moved.Count;
                 for (int p = 0; p < v.parts.Count && !none; p++)
                     foreach (Transform t in Carried(v.parts[p]))
                     {
@@ -223,14 +223,14 @@ namespace SmoothRunning
                         // Turned about the centre, then moved: a point 2 m from the centre, turned
                         // 90 degrees and moved 0.02 m, lands 2 m off in the turned direction plus
                         // 0.02 m.
-                        t.SetPositionAndRotation(centre + turn * (pos - centre) + moveD, turn * rot);
+                        t.SetPositionAndRotation(centre + turn * (pos - centre) + move, turn * rot);
                     }
 
                 // The craft's move is told to the kit, and the camera moved with its target
-                if (moved.Count != showing || none)
+                if (moved.Count != movedBefore || none)
                 {
-                    Keystone.Motion.Set(v, moveD, turn, centre, ahead, Time.frameCount);
-                    if (v == FlightGlobals.ActiveVessel) lastAhead = moveD.magnitude;
+                    Keystone.Motion.Set(v, move, turn, centre, ahead, Time.frameCount);
+                    if (v == FlightGlobals.ActiveVessel) lastAhead = move.magnitude;
                     // The rig is moved only when carrying the craft left it where it was, so it is
                     // never moved twice.
                     if (v == target && !Keystone.Motion.CameraKept &&
@@ -246,17 +246,17 @@ namespace SmoothRunning
                         // only moves.
                         if (fc.mode == FlightCamera.Modes.LOCKED)
                         {
-                            pivot.position = centre + turn * (pivotWas - centre) + moveD;
+                            pivot.position = centre + turn * (pivotWas - centre) + move;
                             pivot.rotation = turn * pivotTurnWas;
                         }
-                        else pivot.position = pivotWas + moveD;
+                        else pivot.position = pivotWas + move;
                     }
                 }
             }
 
             // Other things the scene shows of the same steps, moved the stretch of their own.
-            Vector3 homeV = Krakensbane.GetFrameVelocityV3f();
-            // Each rigid body's velocity with homeV added and the followed craft's velocity taken
+            Vector3 frameV = Krakensbane.GetFrameVelocityV3f();
+            // Each rigid body's velocity with frameV added and the followed craft's velocity taken
             // off, as for the craft; only the position is changed.
             foreach (physicalObject p in FlightGlobals.physicalObjects)
             {
@@ -265,20 +265,20 @@ namespace SmoothRunning
                 moved.Add(t);
                 movedWas.Add(t.position);
                 movedTurn.Add(t.rotation);
-                t.position += (p.rb.velocity + homeV - targetV) * ahead;
+                t.position += (p.rb.velocity + frameV - targetV) * ahead;
             }
 
             // the frame's own move, for what the kit has riding on it
-            Vector3 terrainMove = (homeV - targetV) * ahead;
+            Vector3 frameMove = (frameV - targetV) * ahead;
             // The kit is told the move first; its riders are then moved by the same amount and
             // recorded for PutBack.
-            Keystone.Motion.SetFrame(terrainMove, ahead, Time.frameCount);
+            Keystone.Motion.SetFrame(frameMove, ahead, Time.frameCount);
             foreach (Transform t in Keystone.Motion.FrameRiders)
             {
                 moved.Add(t);
                 movedWas.Add(t.position);
                 movedTurn.Add(t.rotation);
-                t.position += terrainMove;
+                t.position += frameMove;
             }
             // Counts applied frames; Said shows the waiting line until the first.
             steadyFrames++;

@@ -37,10 +37,10 @@ namespace SmoothRunning
                 patched = found > 0;
                 if (!patched) why = "the game's own clean-up was not found in its scene change: left alone";
             }
-            catch (Exception ghost)
+            catch (Exception e)
             {
-                why = "could not be put in: " + ghost.Message;
-                Debug.LogWarning("[Smooth Running] the scene changes were left as the game has them: " + ghost);
+                why = "could not be put in: " + e.Message;
+                Debug.LogWarning("[Smooth Running] the scene changes were left as the game has them: " + e);
             }
         }
 

@@ -60,10 +60,10 @@ namespace SmoothRunning
                     patched = true;
                 }
             }
-            catch (Exception ghost)
+            catch (Exception e)
             {
-                why = "could not be put in: " + ghost.Message;
-                Debug.LogWarning("[Smooth Running] the terrain's updates were left as the game has them: " + ghost);
+                why = "could not be put in: " + e.Message;
+                Debug.LogWarning("[Smooth Running] the terrain's updates were left as the game has them: " + e);
             }
         }
 

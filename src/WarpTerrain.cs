@@ -32,7 +32,7 @@ namespace SmoothRunning
         private const float After = 5f;              // seconds held on past a warp, by default
 
         // Height above which a warp that has just ended is still held for.
-        private const double ApDown = 10000d;
+        private const double HoldAbove = 10000d;
 
         private static readonly Dictionary<PQS, float> held = new Dictionary<PQS, float>();
         private static float given = Budget;
@@ -50,12 +50,12 @@ namespace SmoothRunning
             bool warping = (TimeWarp.fetch != null && TimeWarp.WarpMode == TimeWarp.Modes.HIGH && TimeWarp.CurrentRate > 1.01f);
             if (warping) warpSeen = Time.unscaledTime;
 
-            // Held while warping, and for a while after it above ApDown; otherwise put back.
+            // Held while warping, and for a while after it above HoldAbove; otherwise put back.
             Vessel vessel = FlightGlobals.ActiveVessel;
             // Held while warping, or while the last warp ended less than warpafter seconds ago
             // with the vessel above 10,000 m. With the defaults, a warp ending at 50 s still holds
             // at 53 s.
-            if (!on || !(warping || ((Time.unscaledTime - warpSeen) < Running.Of(Running.warpAfter, After) && vessel != null && vessel.altitude > ApDown)))
+            if (!on || !(warping || ((Time.unscaledTime - warpSeen) < Running.Of(Running.warpAfter, After) && vessel != null && vessel.altitude > HoldAbove)))
             {
                 if (held.Count > 0)
                     Back();
