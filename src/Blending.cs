@@ -441,7 +441,7 @@ namespace SmoothRunning {
 					material.SetVector(idPrevAhead, new Vector4(ahead0.x, ahead0.y, ahead0.z, cam.pixelHeight));
 					material.SetVector(idMoved, new Vector4((float)moved.x, (float)moved.y, (float)moved.z, (float)farthest));
 					material.SetVector(idCam, new Vector4((float)camIs.x, (float)camIs.y, (float)camIs.z, body.pqsController != null || body.ocean ? 1 : 0));
-					material.SetVector(idShutter, new Vector4(shutter, Running.Of(Running.blendLooks, 12), Running.Of(Running.blendLongest, 0.1f), cam.aspect));
+					material.SetVector(idShutter, new Vector4(shutter, Running.Of(Running.blendLooks, Running.Looks), Running.Of(Running.blendLongest, 0.1f), cam.aspect));
 					first.Give(material);
 					second.Give(material);
 					// The picture is copied aside so the draw can read the copy while writing to

@@ -38,9 +38,9 @@ namespace SmoothRunning
             // A second Hook takes the earlier listener off first, so each scene change gets one
             // sweep, not one per call.
             if (listener != null)
-                GameEvents.onLevelWasLoadedGUIReady.Remove(new EventData<GameScenes>.OnEvent(listener.Loaded));
+                GameEvents.onLevelWasLoadedGUIReady.Remove(listener.Loaded);
             listener = new Listener();
-            GameEvents.onLevelWasLoadedGUIReady.Add(new EventData<GameScenes>.OnEvent(listener.Loaded));
+            GameEvents.onLevelWasLoadedGUIReady.Add(listener.Loaded);
         }
 
         class Listener

@@ -67,7 +67,7 @@ namespace SmoothRunning {
 		/// (unless switched off).
 		static bool Every() {
 			// true lets the game's method run; with no setting, the skip stays on.
-			if (!launching || !started || (Running.launchTerrain != null && !(bool)Running.launchTerrain)) return true;
+			if (!launching || !started || (Running.launchTerrain != null && !Running.launchTerrain)) return true;
 			skipped++;
 			// A prefix returning false makes Harmony skip the game's method.
 			return false;
@@ -76,7 +76,7 @@ namespace SmoothRunning {
 		/// <summary>What is said of it.</summary>
 		public static string Said() {
 			if (!patched) return "A launch's terrain: " + why;
-			if (Running.launchTerrain != null && !(bool)Running.launchTerrain)
+			if (Running.launchTerrain != null && !Running.launchTerrain)
 				return "A launch's terrain: built twice, as the game has it (off).";
 			return "A launch's terrain: built once" + (skipped > 0
 				? "; " + skipped + " second building" + (skipped == 1 ? "" : "s") + " left out so far this game" : "") + ".";

@@ -367,8 +367,7 @@ namespace SmoothRunning
         {
             // Off also when the page holds no toggle.
             if (Running.motion == null || !Running.motion) return "Each frame at its own moment: off.";
-            bool best = steadyFrames > 0;
-            return "Each frame at its own moment: " + (best
+            return "Each frame at its own moment: " + (steadyFrames > 0
                 ? "the craft and the camera carried on between the game's steps (the craft flown "
                     + lastAhead.ToString("F2") + " m on the last frame)."
                 : "waiting for a flight.");

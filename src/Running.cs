@@ -99,7 +99,7 @@ namespace SmoothRunning
                     "How much of each frame's motion is blended, as a film camera's shutter angle: 180 degrees (half of it) is a film's, 360 all of it (the smoothest), 90 a sharper look.");
                 // The blending's finer sliders, in the advanced view.
                 Fine(true);
-                blendLooks = mod.Slider("looks", "Frame blending: looks along the way", 12f, 2f, 16f, "", 0,
+                blendLooks = mod.Slider("looks", "Frame blending: looks along the way", Looks, 2f, 16f, "", 0,
                     "How many looks along the way each pixel moved the blending takes at the most (as many as a smear needs, one for every two and a half pixels of it): more, smoother long smears; each look is two reads of the picture.");
                 blendLongest = mod.Slider("longest", "Frame blending: longest smear", 0.1f, 0.02f, 0.3f, "", 2,
                     "How long a smear may be, as a share of the picture's height: what whips across the view is blended no further than this.");
